@@ -71,9 +71,9 @@ public class BatchImageConverterForm : Form
         // Load icon with error handling
         try
         {
-            // The icon is looked up relative to the current working directory, not the
-            // executable's folder; only a missing file is caught.
-            this.Icon = new System.Drawing.Icon("app_icon.ico");
+            // The icon is looked up beside the program's own files, whatever the working
+            // directory; only a missing file is caught.
+            this.Icon = new System.Drawing.Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app_icon.ico"));
         }
         catch (FileNotFoundException)
         {
