@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
+using SixLabors.ImageSharp.Formats.Png;
+using SixLabors.ImageSharp.Formats.Webp;
 
 /// <summary>
 /// Main form for a batch image converter application.
@@ -312,7 +314,7 @@ public class BatchImageConverterForm : Form
                         // Reading the whole file into memory avoids keeping a lock on the source
                         // file, so it can be opened or overwritten elsewhere while the dialog
                         // result is handled.
-                        byte[] imageBytes = File.ReadAllBytes(inputFiles[0]);
+                        byte[] imageBytes = ReadImageBytes(inputFiles[0]);
                         using (MemoryStream ms = new MemoryStream(imageBytes))
                         using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms))
                         {
@@ -422,10 +424,6 @@ public class BatchImageConverterForm : Form
         // Quality is only editable for JPEG and WebP; SetControlsEnabled(true) after a batch
         // re-enables it regardless of the format.
         qualityNumericUpDown.Enabled = (selectedFormat == "JPEG" || selectedFormat == "WebP");
-        if (selectedFormat == "WebP")
-        {
-            MessageBox.Show("Note: The WebP format requires a third-party library to save correctly, as it is not natively supported by System.Drawing. A dummy save function will be used.", "WebP Format Note", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
     }
 
     /// <summary>
@@ -447,7 +445,7 @@ public class BatchImageConverterForm : Form
         try
         {
             // Preview the first image in the list
-            byte[] imageBytes = File.ReadAllBytes(inputFiles[0]);
+            byte[] imageBytes = ReadImageBytes(inputFiles[0]);
             // The bytes are read into memory first so the source file is not held open or locked
             // while the image exists; GDI+ keeps needing its stream, and the Clone in
             // ApplyImageTransformations ends that need before this stream is disposed.
@@ -514,7 +512,7 @@ public class BatchImageConverterForm : Form
                 {
                     // Decoded from an in-memory copy so the input file is not locked; this matters
                     // when the output folder is the input folder and a name collides.
-                    byte[] imageBytes = File.ReadAllBytes(inputFilePath);
+                    byte[] imageBytes = ReadImageBytes(inputFilePath);
                     using (MemoryStream ms = new MemoryStream(imageBytes))
                     {
                         originalImage = System.Drawing.Image.FromStream(ms);
@@ -800,11 +798,16 @@ public class BatchImageConverterForm : Form
                 imageToSave.Save(outputFilePath, imageFormat);
                 break;
             case "WebP":
-                // This box appears once per file during a batch, and the result is PNG data
-                // written under a .webp name from GetOutputExtension.
-                MessageBox.Show("WebP format requires a third-party library to save correctly. Saving as PNG instead.", "WebP Not Supported", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                imageFormat = ImageFormat.Png;
-                imageToSave.Save(outputFilePath, imageFormat);
+                // GDI+ has no WebP encoder: the pixels go through PNG in memory to ImageSharp.
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    imageToSave.Save(ms, ImageFormat.Png);
+                    ms.Position = 0;
+                    using (SixLabors.ImageSharp.Image webpImage = SixLabors.ImageSharp.Image.Load(ms))
+                    {
+                        SixLabors.ImageSharp.ImageExtensions.Save(webpImage, outputFilePath, new WebpEncoder { Quality = (int)qualityNumericUpDown.Value });
+                    }
+                }
                 break;
             default: // In case a format is not explicitly handled, default to JPEG.
                 imageFormat = ImageFormat.Jpeg;
@@ -835,6 +838,23 @@ public class BatchImageConverterForm : Form
             case "WMF": return ".wmf";
             case "WebP": return ".webp";
             case "JPEG": default: return ".jpg";
+        }
+    }
+
+    /// <summary>
+    /// Reads an input file's bytes for System.Drawing; a WebP file, which GDI+ cannot decode, is
+    /// decoded by ImageSharp and handed on as PNG bytes.
+    /// </summary>
+    private byte[] ReadImageBytes(string filePath)
+    {
+        byte[] imageBytes = File.ReadAllBytes(filePath);
+        if (!string.Equals(Path.GetExtension(filePath), ".webp", StringComparison.OrdinalIgnoreCase))
+            return imageBytes;
+        using (SixLabors.ImageSharp.Image webpImage = SixLabors.ImageSharp.Image.Load(imageBytes))
+        using (MemoryStream ms = new MemoryStream())
+        {
+            webpImage.Save(ms, new PngEncoder());
+            return ms.ToArray();
         }
     }
 
