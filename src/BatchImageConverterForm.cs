@@ -422,7 +422,7 @@ public class BatchImageConverterForm : Form
     {
         string selectedFormat = formatComboBox.SelectedItem.ToString();
         // Quality is only editable for JPEG and WebP; SetControlsEnabled(true) after a batch
-        // re-enables it regardless of the format.
+        // applies this rule again.
         qualityNumericUpDown.Enabled = (selectedFormat == "JPEG" || selectedFormat == "WebP");
     }
 
@@ -496,6 +496,8 @@ public class BatchImageConverterForm : Form
         // reaches Maximum.
         progressBar.Maximum = inputFiles.Count;
         progressBar.Value = 0;
+        int failedCount = 0;
+        HashSet<string> outputFilePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         try
         {
@@ -522,18 +524,20 @@ public class BatchImageConverterForm : Form
                     
                     string outputExtension = GetOutputExtension();
                     string filePrefix = prefixTextBox.Text;
-                    // The original extension is dropped and replaced, so two inputs with the same
-                    // base name but different extensions write to the same output path and the
-                    // later one overwrites the earlier.
+                    // The original extension is dropped and replaced; a name already written in
+                    // this batch (photo.png, then photo.bmp) gets " (2)", so none is overwritten.
                     string outputFileName = filePrefix + originalFileName + outputExtension;
                     string outputFilePath = Path.Combine(outputTextBox.Text, outputFileName);
+                    for (int n = 2; !outputFilePaths.Add(outputFilePath); n++)
+                        outputFilePath = Path.Combine(outputTextBox.Text, $"{filePrefix}{originalFileName} ({n}){outputExtension}");
                     
                     SaveImage(finalImage, outputFilePath);
                 }
                 catch (Exception ex)
                 {
-                    // A failure on one file is shown and the loop moves on; a later file's status
-                    // text overwrites this message.
+                    // A failure on one file is shown and the loop moves on; the final status counts
+                    // the failures.
+                    failedCount++;
                     statusLabel.Text = $"Error converting {originalFileName}: {ex.Message}. Skipping file.";
                     statusLabel.ForeColor = Color.Red;
                 }
@@ -550,8 +554,8 @@ public class BatchImageConverterForm : Form
                 finalImage = null;
                 originalImage = null;
             }
-            statusLabel.Text = "Batch conversion complete!";
-            statusLabel.ForeColor = Color.Green;
+            statusLabel.Text = failedCount == 0 ? "Batch conversion complete!" : $"Batch conversion complete: {failedCount} of {inputFiles.Count} files failed.";
+            statusLabel.ForeColor = failedCount == 0 ? Color.Green : Color.Red;
         }
         finally
         {
@@ -678,6 +682,7 @@ public class BatchImageConverterForm : Form
         prefixTextBox.Enabled = enabled;
         formatComboBox.Enabled = enabled;
         qualityNumericUpDown.Enabled = enabled;
+        if (enabled) FormatComboBox_SelectedIndexChanged(formatComboBox, EventArgs.Empty);
         previewButton.Enabled = enabled;
         convertButton.Enabled = enabled;
     }
@@ -727,9 +732,9 @@ public class BatchImageConverterForm : Form
 
     private System.Drawing.Image RotateImage(System.Drawing.Image sourceImage)
     {
-        // The cast assumes the incoming image is a Bitmap, which holds for images produced by the
-        // earlier steps.
-        Bitmap rotatedImage = (Bitmap)sourceImage.Clone();
+        // A Metafile (EMF or WMF left at its own size) is drawn into a new Bitmap; a Bitmap is
+        // cloned as it is.
+        Bitmap rotatedImage = sourceImage is Bitmap ? (Bitmap)sourceImage.Clone() : new Bitmap(sourceImage);
         // The indices follow the order of the items added to rotationComboBox; index 0 leaves the
         // clone unrotated.
         switch (rotationComboBox.SelectedIndex)
