@@ -318,9 +318,9 @@ public class BatchImageConverterForm : Form
                         using (MemoryStream ms = new MemoryStream(imageBytes))
                         using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms))
                         {
-                            // Every file in the batch is later resized to the dimensions derived
-                            // from this first image, so pictures with other proportions are
-                            // stretched.
+                            // The fields start at this first image's size; with Maintain Aspect
+                            // Ratio checked, pictures of other proportions keep their own (see
+                            // ResizeImage).
                             originalSize = img.Size;
                             widthTextBox.Text = originalSize.Width.ToString();
                             heightTextBox.Text = originalSize.Height.ToString();
@@ -693,6 +693,10 @@ public class BatchImageConverterForm : Form
         if (int.TryParse(widthTextBox.Text, out newWidth) && newWidth > 0 &&
             int.TryParse(heightTextBox.Text, out newHeight) && newHeight > 0)
         {
+            // With the aspect lock on, a picture shaped unlike the first keeps its own proportions:
+            // its height follows the entered width, truncated as in WidthTextBox_TextChanged.
+            if (maintainAspectCheckBox.Checked && sourceImage.Size != originalSize)
+                newHeight = (int)(((double)newWidth / sourceImage.Width) * sourceImage.Height);
             if (newWidth != sourceImage.Width || newHeight != sourceImage.Height)
             {
                 Bitmap resizedImage = new Bitmap(newWidth, newHeight);
