@@ -496,7 +496,7 @@ public class BatchImageConverterForm : Form
         // reaches Maximum.
         progressBar.Maximum = inputFiles.Count;
         progressBar.Value = 0;
-        int failedCount = 0;
+        List<string> failedFiles = new List<string>();
         HashSet<string> outputFilePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         try
@@ -513,31 +513,32 @@ public class BatchImageConverterForm : Form
                 try
                 {
                     // Decoded from an in-memory copy so the input file is not locked; this matters
-                    // when the output folder is the input folder and a name collides.
+                    // when the output folder is the input folder and a name collides. GDI+ may read
+                    // the stream again for the image and its clones, so it stays open until saved.
                     byte[] imageBytes = ReadImageBytes(inputFilePath);
                     using (MemoryStream ms = new MemoryStream(imageBytes))
                     {
                         originalImage = System.Drawing.Image.FromStream(ms);
-                    }
 
-                    finalImage = ApplyImageTransformations(originalImage);
-                    
-                    string outputExtension = GetOutputExtension();
-                    string filePrefix = prefixTextBox.Text;
-                    // The original extension is dropped and replaced; a name already written in
-                    // this batch (photo.png, then photo.bmp) gets " (2)", so none is overwritten.
-                    string outputFileName = filePrefix + originalFileName + outputExtension;
-                    string outputFilePath = Path.Combine(outputTextBox.Text, outputFileName);
-                    for (int n = 2; !outputFilePaths.Add(outputFilePath); n++)
-                        outputFilePath = Path.Combine(outputTextBox.Text, $"{filePrefix}{originalFileName} ({n}){outputExtension}");
-                    
-                    SaveImage(finalImage, outputFilePath);
+                        finalImage = ApplyImageTransformations(originalImage);
+                        
+                        string outputExtension = GetOutputExtension();
+                        string filePrefix = prefixTextBox.Text;
+                        // The original extension is dropped and replaced; a name already written in
+                        // this batch (photo.png, then photo.bmp) gets " (2)", so none is overwritten.
+                        string outputFileName = filePrefix + originalFileName + outputExtension;
+                        string outputFilePath = Path.Combine(outputTextBox.Text, outputFileName);
+                        for (int n = 2; !outputFilePaths.Add(outputFilePath); n++)
+                            outputFilePath = Path.Combine(outputTextBox.Text, $"{filePrefix}{originalFileName} ({n}){outputExtension}");
+                        
+                        SaveImage(finalImage, outputFilePath);
+                    }
                 }
                 catch (Exception ex)
                 {
                     // A failure on one file is shown and the loop moves on; the final status counts
-                    // the failures.
-                    failedCount++;
+                    // the failures and names each with its error.
+                    failedFiles.Add($"{originalFileName}: {ex.Message}");
                     statusLabel.Text = $"Error converting {originalFileName}: {ex.Message}. Skipping file.";
                     statusLabel.ForeColor = Color.Red;
                 }
@@ -554,8 +555,8 @@ public class BatchImageConverterForm : Form
                 finalImage = null;
                 originalImage = null;
             }
-            statusLabel.Text = failedCount == 0 ? "Batch conversion complete!" : $"Batch conversion complete: {failedCount} of {inputFiles.Count} files failed.";
-            statusLabel.ForeColor = failedCount == 0 ? Color.Green : Color.Red;
+            statusLabel.Text = failedFiles.Count == 0 ? "Batch conversion complete!" : $"Batch conversion complete: {failedFiles.Count} of {inputFiles.Count} files failed. {string.Join("; ", failedFiles)}";
+            statusLabel.ForeColor = failedFiles.Count == 0 ? Color.Green : Color.Red;
         }
         finally
         {
@@ -571,8 +572,8 @@ public class BatchImageConverterForm : Form
     /// </summary>
     private System.Drawing.Image ApplyImageTransformations(System.Drawing.Image sourceImage)
     {
-        // Clone the image first. This ensures that we are working with a clean copy
-        // and that the original image's stream is not required later.
+        // Clone the image first. This ensures that we are working with a clean copy; the
+        // caller keeps the original image's stream open until the result is saved.
         System.Drawing.Image tempImage = (System.Drawing.Image)sourceImage.Clone();
 
         try
@@ -690,8 +691,10 @@ public class BatchImageConverterForm : Form
     private System.Drawing.Image ResizeImage(System.Drawing.Image sourceImage)
     {
         int newWidth, newHeight;
+        // Fields left at the first image's size, as Browse fills them, ask for no resize.
         if (int.TryParse(widthTextBox.Text, out newWidth) && newWidth > 0 &&
-            int.TryParse(heightTextBox.Text, out newHeight) && newHeight > 0)
+            int.TryParse(heightTextBox.Text, out newHeight) && newHeight > 0 &&
+            new Size(newWidth, newHeight) != originalSize)
         {
             // With the aspect lock on, a picture shaped unlike the first keeps its own proportions:
             // its height follows the entered width, truncated as in WidthTextBox_TextChanged.
@@ -731,6 +734,7 @@ public class BatchImageConverterForm : Form
             g.DrawImage(sourceImage, new Rectangle(0, 0, sourceImage.Width, sourceImage.Height),
                         0, 0, sourceImage.Width, sourceImage.Height, GraphicsUnit.Pixel, attributes);
         }
+        attributes.Dispose();
         return grayscaleImage;
     }
 
@@ -777,6 +781,7 @@ public class BatchImageConverterForm : Form
                 qualityParameter = new EncoderParameter(Encoder.Quality, (long)qualityNumericUpDown.Value);
                 encoderParameters.Param[0] = qualityParameter;
                 imageToSave.Save(outputFilePath, codecInfo, encoderParameters);
+                encoderParameters.Dispose();
                 break;
             case "PNG":
                 imageFormat = ImageFormat.Png;
@@ -796,14 +801,17 @@ public class BatchImageConverterForm : Form
                 break;
             case "EXIF":
                 imageFormat = ImageFormat.Exif;
+                if (GetEncoder(imageFormat) == null) throw new NotSupportedException("No " + format + " encoder is installed");
                 imageToSave.Save(outputFilePath, imageFormat);
                 break;
             case "EMF":
                 imageFormat = ImageFormat.Emf;
+                if (GetEncoder(imageFormat) == null) throw new NotSupportedException("No " + format + " encoder is installed");
                 imageToSave.Save(outputFilePath, imageFormat);
                 break;
             case "WMF":
                 imageFormat = ImageFormat.Wmf;
+                if (GetEncoder(imageFormat) == null) throw new NotSupportedException("No " + format + " encoder is installed");
                 imageToSave.Save(outputFilePath, imageFormat);
                 break;
             case "WebP":
@@ -825,6 +833,7 @@ public class BatchImageConverterForm : Form
                 EncoderParameter defaultQuality = new EncoderParameter(Encoder.Quality, 90L);
                 defaultParams.Param[0] = defaultQuality;
                 imageToSave.Save(outputFilePath, codecInfo, defaultParams);
+                defaultParams.Dispose();
                 break;
         }
     }

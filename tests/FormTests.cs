@@ -121,6 +121,9 @@ public class FormTests : IDisposable
             Assert.Equal(new Size(198, 264), ((System.Drawing.Image)Call("ResizeImage", tall)).Size);
             Get<CheckBox>("maintainAspectCheckBox").Checked = false;
             Assert.Equal(new Size(198, 149), ((System.Drawing.Image)Call("ResizeImage", tall)).Size);
+            Get<TextBox>("widthTextBox").Text = "400";
+            Get<TextBox>("heightTextBox").Text = "300";
+            Assert.Equal(new Size(300, 400), ((System.Drawing.Image)Call("ResizeImage", tall)).Size);
         }
     }
 
@@ -284,7 +287,12 @@ public class FormTests : IDisposable
         using (Bitmap second = new Bitmap(Path.Combine(output, "photo (2).png")))
             Assert.Equal(Color.Blue.ToArgb(), second.GetPixel(5, 5).ToArgb());
         Assert.Equal(new Size(40, 30), SizeOf(Path.Combine(output, "drawing.png")));
-        Assert.Equal("Batch conversion complete: 1 of 4 files failed.", Status);
+        Assert.StartsWith("Batch conversion complete: 1 of 4 files failed. broken: ", Status);
         Assert.Equal(Color.Red, Get<Label>("statusLabel").ForeColor);
+
+        Get<ComboBox>("formatComboBox").SelectedItem = "EMF";
+        Convert();
+        Assert.Empty(Directory.GetFiles(output, "*.emf"));
+        Assert.Contains("4 of 4 files failed. photo: No EMF encoder is installed; ", Status);
     }
 }
