@@ -53,7 +53,7 @@ public class BatchImageConverterForm : Form
 
     // Variables for batch conversion
     private List<string> inputFiles = new List<string>();
-    private bool isLoadingImage = false;
+    private bool isUpdatingDimensions = false;
     private Size originalSize = Size.Empty;
 
     // WinForms API call to set a cue banner (placeholder) on a TextBox, compatible with .NET Framework 4.8.
@@ -385,33 +385,33 @@ public class BatchImageConverterForm : Form
     {
         // No recompute happens until a first image has given originalSize, or while the aspect
         // lock is off.
-        if (isLoadingImage || !maintainAspectCheckBox.Checked || originalSize.IsEmpty)
+        if (isUpdatingDimensions || !maintainAspectCheckBox.Checked || originalSize.IsEmpty)
             return;
         int newWidth;
         if (int.TryParse(widthTextBox.Text, out newWidth) && newWidth > 0)
         {
             // The flag stops the height box's TextChanged from recomputing the width and looping
             // back; it has the same role in HeightTextBox_TextChanged.
-            isLoadingImage = true;
+            isUpdatingDimensions = true;
             // Height follows the width through the first image's proportions and truncates: with
             // an original 4000x3000 and width 1000, height becomes (1000 / 4000) * 3000 = 750.
             heightTextBox.Text = ((int)(((double)newWidth / originalSize.Width) * originalSize.Height)).ToString();
-            isLoadingImage = false;
+            isUpdatingDimensions = false;
         }
     }
 
     private void HeightTextBox_TextChanged(object sender, EventArgs e)
     {
-        if (isLoadingImage || !maintainAspectCheckBox.Checked || originalSize.IsEmpty)
+        if (isUpdatingDimensions || !maintainAspectCheckBox.Checked || originalSize.IsEmpty)
             return;
         int newHeight;
         if (int.TryParse(heightTextBox.Text, out newHeight) && newHeight > 0)
         {
-            isLoadingImage = true;
+            isUpdatingDimensions = true;
             // Width follows the height through the first image's proportions and truncates: with
             // an original 4000x3000 and height 500, width becomes (500 / 3000) * 4000 = 666.
             widthTextBox.Text = ((int)(((double)newHeight / originalSize.Height) * originalSize.Width)).ToString();
-            isLoadingImage = false;
+            isUpdatingDimensions = false;
         }
     }
 
